@@ -6,6 +6,8 @@ namespace MiroRia
 {
     static class Program
     {
+        public const string Version = AppInfo.Version;
+
         [STAThread]
         static void Main(string[] args)
         {
