@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -34,5 +36,42 @@ namespace MiroRia.Tests
             }
             return until();
         }
+    }
+
+    // An HTTP server on 127.0.0.1 at a free port, standing in for the catalog server, vendors and Microsoft.
+    public sealed class LocalServer : IDisposable
+    {
+        public readonly string Url;
+        readonly HttpListener listener = new HttpListener();
+
+        public LocalServer(Action<HttpListenerContext> handle)
+        {
+            TcpListener t = new TcpListener(IPAddress.Loopback, 0);
+            t.Start();
+            int port = ((IPEndPoint)t.LocalEndpoint).Port;
+            t.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext c;
+                    try { c = listener.GetContext(); } catch { return; }
+                    try { handle(c); } catch { c.Response.StatusCode = 500; }
+                    try { c.Response.Close(); } catch { }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static void Send(HttpListenerContext c, byte[] body, string type = "application/octet-stream")
+        {
+            c.Response.ContentType = type;
+            c.Response.ContentLength64 = body.Length;
+            c.Response.OutputStream.Write(body, 0, body.Length);
+        }
+
+        public void Dispose() { try { listener.Stop(); listener.Close(); } catch { } }
     }
 }
