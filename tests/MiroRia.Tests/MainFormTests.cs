@@ -22,5 +22,23 @@ namespace MiroRia.Tests
                 Assert.Empty(Ui.Errors);
             }
         }
+    
+        [Fact]
+        public void BusyPageIsNotLeft()
+        {
+            Ui.Hook();
+            using (MainForm f = new MainForm())
+            using (Ui.Answer(DialogResult.OK))
+            {
+                f.Show();
+                // The software page is busy while its catalog loads; the window stays on it.
+                Ui.Pump(() => f.CurrentPage is SoftwarePage, 5000);
+                Assert.True(((IPage)f.CurrentPage).IsBusy);
+                Assert.False(f.ShowPage("about"));
+                Assert.IsType<SoftwarePage>(f.CurrentPage);
+                Ui.Pump(() => !((IPage)f.CurrentPage).IsBusy, 30000);
+                Assert.True(f.ShowPage("about"));
+            }
+        }
     }
 }

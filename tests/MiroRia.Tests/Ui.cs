@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -8,7 +9,6 @@ using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("MiroRia.Tests")]
 
 namespace MiroRia.Tests
 {
@@ -23,6 +23,32 @@ namespace MiroRia.Tests
             if (hooked) return;
             hooked = true;
             Application.ThreadException += (s, e) => { lock (Errors) Errors.Add(e.Exception); };
+        }
+
+        // While armed, closes every modal dialog (message boxes, file and folder pickers) that opens on this thread with
+        // the given result, and records its caption and text in Seen.
+        public static readonly List<string> Seen = new List<string>();
+        public static IDisposable Answer(DialogResult r)
+        {
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 };
+            t.Tick += delegate
+            {
+                foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>()))
+                {
+                    if (!f.Modal || f.DialogResult != DialogResult.None) continue;
+                    var fi = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    lock (Seen) Seen.Add(f.Text + ": " + (fi != null ? fi.GetValue(f) : ""));
+                    f.DialogResult = r;
+                }
+            };
+            t.Start();
+            return new Disarm(t);
+        }
+        sealed class Disarm : IDisposable
+        {
+            readonly System.Windows.Forms.Timer t;
+            public Disarm(System.Windows.Forms.Timer t) { this.t = t; }
+            public void Dispose() { t.Stop(); t.Dispose(); }
         }
 
         public static bool Pump(Func<bool> until, int ms = 10000)
