@@ -141,7 +141,7 @@ namespace MiroRia
                 && v > new Version(AppInfo.Version))
             {
                 update = cat.app;
-                pill.Set("Có bản mới " + cat.app.version + " - bấm để cập nhật", Theme.Accent);
+                pill.Set("Cập nhật bản " + cat.app.version, Theme.Accent);
                 pill.Visible = true;
             }
         }
