@@ -119,7 +119,7 @@ namespace MiroRia
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using (var root = baseKey.OpenSubKey(@"SYSTEM\DriverDatabase\DriverInfFiles"))
             {
-                if (root == null) return map;
+                if (root != null)
                 foreach (string oem in root.GetSubKeyNames())
                 {
                     if (!oem.StartsWith("oem", StringComparison.OrdinalIgnoreCase)) continue;
