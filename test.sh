@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v cabextract >/dev/null \
    || ! command -v wimlib-imagex >/dev/null || ! command -v gcc >/dev/null || ! command -v python3 >/dev/null; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth cabextract wimtools gcc python3
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth cabextract wimtools gcc python3 gcab
 fi
 mkdir -p stubs/lib
 gcc -shared -fPIC -O2 -o stubs/lib/libuser32.so stubs/native.c
