@@ -182,10 +182,10 @@ namespace MiroRia
             });
         }
 
-        // Mo trang web bang trinh duyet mac dinh.
+        // Mo trang web bang trinh duyet mac dinh (explorer.exe chuyen link cho trinh duyet).
         public static void OpenUrl(string url)
         {
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            try { Process.Start("explorer.exe", "\"" + url + "\""); }
             catch (Exception ex)
             {
                 Logger.Write("Không mở được " + url + ": " + ex.Message);

@@ -16,23 +16,7 @@ namespace MiroRia.Tests
     {
         const string Repo = "DriverStore\\FileRepository", Pkg = "x.inf_amd64_0123456789abcdef";
         readonly string dir = Path.Combine(Path.GetTempPath(), "drv-" + Guid.NewGuid().ToString("N"));
-        readonly string cwd = Environment.CurrentDirectory, path = Environment.GetEnvironmentVariable("PATH");
-
-        // pnputil.exe for the tests when stubs/ has none on PATH: the same copy behaviour.
-        const string Py = @"#!/usr/bin/env python3
-import sys,os,shutil,hashlib
-a=sys.argv[1:];R='DriverStore\\FileRepository';J=os.path.join
-open(os.environ.get('MIRORIA_STUB_LOG','/tmp/miroria-stubs.log'),'a').write('pnputil.exe: '+' '.join(a)+'\n')
-b=open(a[1] if a[0]=='/add-driver' else 'INF/'+a[1],'rb').read()
-if a[0]=='/export-driver':
- for d in os.listdir(R):
-  if any(open(J(R,d,f),'rb').read()==b for f in os.listdir(J(R,d)) if f.endswith('.inf')):shutil.copytree(J(R,d),a[2],dirs_exist_ok=True)
-else:
- shutil.copytree(os.path.dirname(a[1]),J(R,os.path.basename(a[1])+'_amd64_'+hashlib.sha1(b).hexdigest()[:16]))
- n=1
- while os.path.exists('INF/oem%d.inf'%n):n+=1
- shutil.copy(a[1],'INF/oem%d.inf'%n)
-";
+        readonly string cwd = Environment.CurrentDirectory;
 
         public DriverTests()
         {
@@ -44,7 +28,6 @@ else:
         public void Dispose()
         {
             Environment.CurrentDirectory = cwd;
-            Environment.SetEnvironmentVariable("PATH", path);
             Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", null);
             Directory.Delete(dir, true);
         }
@@ -64,18 +47,10 @@ else:
             return Path.Combine(d, name);
         }
 
-        // One package installed as oem1.inf, and a pnputil.exe on PATH.
+        // One package installed as oem1.inf.
         DriverPage Installed(MainForm f)
         {
             File.Copy(Package(Repo, Pkg, Inf("Net", "07/25/2023", "1.2.3.4")), Path.Combine("INF", "oem1.inf"));
-            if (!path.Split(':').Any(d => File.Exists(Path.Combine(d, "pnputil.exe"))))
-            {
-                string bin = Path.Combine(dir, "bin");
-                Directory.CreateDirectory(bin);
-                File.WriteAllText(Path.Combine(bin, "pnputil.exe"), Py);
-                Process.Start("chmod", "+x " + Path.Combine(bin, "pnputil.exe")).WaitForExit();
-                Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-            }
             Ui.Hook();
             Assert.True(f.ShowPage("driver"));
             DriverPage p = (DriverPage)f.CurrentPage;
@@ -142,7 +117,7 @@ else:
                 Run(p.RestoreChecked());
                 Assert.Equal("pnputil.exe: /add-driver " + Path.Combine(bk, "y.inf_amd64_1", "y.inf") + " /install",
                     File.ReadAllLines(Path.Combine(dir, "stub.log")).Single());
-                Assert.True(File.Exists(Path.Combine("INF", "oem2.inf")));
+                Assert.Equal(2, Directory.GetFiles("INF", "oem*.inf").Length);
                 ListViewItem y = List(p).Items.Cast<ListViewItem>().Single(r => ((DriverEntry)r.Tag).Package == "y.inf_amd64_1");
                 Assert.Equal("\u2714 Đã cài", y.SubItems[4].Text);
                 Assert.False(y.Checked);
