@@ -27,17 +27,25 @@ namespace MiroRia.Tests
         public void BusyPageIsNotLeft()
         {
             Ui.Hook();
-            using (MainForm f = new MainForm())
-            using (Ui.Answer(DialogResult.OK))
+            // The catalog server answers only when let go, so the software page stays busy until then.
+            var go = new System.Threading.ManualResetEvent(false);
+            using (Tk.Keep(AppConfig.ConfigPath, AppConfig.CachePath))
+            using (LocalServer s = new LocalServer(c => { go.WaitOne(20000); LocalServer.Send(c, System.Text.Encoding.UTF8.GetBytes("{\"categories\":[]}")); }))
+            using (new Tk.Undo(() => go.Set()))
             {
-                f.Show();
-                // The software page is busy while its catalog loads; the window stays on it.
-                Ui.Pump(() => f.CurrentPage is SoftwarePage, 5000);
-                Assert.True(((IPage)f.CurrentPage).IsBusy);
-                Assert.False(f.ShowPage("about"));
-                Assert.IsType<SoftwarePage>(f.CurrentPage);
-                Ui.Pump(() => !((IPage)f.CurrentPage).IsBusy, 30000);
-                Assert.True(f.ShowPage("about"));
+                new AppConfig { CatalogUrl = s.Url }.Save();
+                using (MainForm f = new MainForm())
+                using (Ui.Answer(DialogResult.OK))
+                {
+                    f.Show();
+                    Ui.Pump(() => f.CurrentPage is SoftwarePage, 5000);
+                    Assert.True(((IPage)f.CurrentPage).IsBusy);
+                    Assert.False(f.ShowPage("about"));
+                    Assert.IsType<SoftwarePage>(f.CurrentPage);
+                    go.Set();
+                    Ui.Pump(() => !((IPage)f.CurrentPage).IsBusy, 30000);
+                    Assert.True(f.ShowPage("about"));
+                }
             }
         }
     }
