@@ -33,17 +33,6 @@ namespace MiroRia.Tests
             return File.ReadAllBytes(cab);
         }
 
-        // expand.exe comes from stubs/ on PATH; until it is there, a script doing the same goes first on PATH.
-        static IDisposable Expand(string dir)
-        {
-            string path = Environment.GetEnvironmentVariable("PATH");
-            if (path.Split(':').Any(d => File.Exists(Path.Combine(d, "expand.exe")))) return new Tk.Undo(() => { });
-            File.WriteAllText(Path.Combine(dir, "expand.exe"), "#!/bin/sh\nexec cabextract -q -d \"$3\" \"$1\"\n");
-            Process.Start("chmod", "+x \"" + Path.Combine(dir, "expand.exe") + "\"").WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
-            return new Tk.Undo(() => Environment.SetEnvironmentVariable("PATH", path));
-        }
-
         [Fact]
         public void PageListsCabLanguagesAndKindsAndRefusesBadSha1()
         {
@@ -53,7 +42,6 @@ namespace MiroRia.Tests
             new Random(1).NextBytes(esd);
             var map = new Dictionary<string, object> { { "e.esd", esd } };
             WinRelease rel = new WinRelease { id = "t" + Guid.NewGuid().ToString("N"), name = "Test" };
-            using (Expand(tmp))
             using (LocalServer s = Tk.Serve(map))
             {
                 map["p.cab"] = Cab(tmp, s.Url + "e.esd", esd.Length);
