@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MiroRia.Tests
+{
+    public class DiskTests
+    {
+        // Disk 0: EFI, MSR, C: (Windows), Recovery, then free space. Disk 1: a free gap before E:, E:, D:, free space.
+        // Partitions are listed out of disk order on purpose.
+        const string Machine = @"{""disks"":[
+ {""Number"":1,""FriendlyName"":""WDC WD10EZEX"",""Size"":1000204886016,""PartitionStyle"":""GPT""},
+ {""Number"":0,""FriendlyName"":""Samsung SSD 980 500GB"",""Size"":500107862016,""PartitionStyle"":""GPT""}],
+""partitions"":[
+ {""DiskNumber"":1,""PartitionNumber"":2,""Offset"":107584946176,""Size"":322122547200,""Type"":""Basic"",""GptType"":""{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}"",""MbrType"":null,""DriveLetter"":""D"",""IsSystem"":false,""IsBoot"":false,""IsHidden"":false,""IsActive"":false},
+ {""DiskNumber"":1,""PartitionNumber"":1,""Offset"":210763776,""Size"":107374182400,""Type"":""Basic"",""GptType"":""{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}"",""MbrType"":null,""DriveLetter"":""E"",""IsSystem"":false,""IsBoot"":false,""IsHidden"":false,""IsActive"":false},
+ {""DiskNumber"":0,""PartitionNumber"":4,""Offset"":214871048192,""Size"":629145600,""Type"":""Recovery"",""GptType"":""{de94bba4-06d1-4d40-a16a-bfd50179d6ac}"",""MbrType"":null,""DriveLetter"":"""",""IsSystem"":false,""IsBoot"":false,""IsHidden"":true,""IsActive"":false},
+ {""DiskNumber"":0,""PartitionNumber"":3,""Offset"":122683392,""Size"":214748364800,""Type"":""Basic"",""GptType"":""{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}"",""MbrType"":null,""DriveLetter"":""C"",""IsSystem"":false,""IsBoot"":true,""IsHidden"":false,""IsActive"":false},
+ {""DiskNumber"":0,""PartitionNumber"":1,""Offset"":1048576,""Size"":104857600,""Type"":""System"",""GptType"":""{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}"",""MbrType"":null,""DriveLetter"":"""",""IsSystem"":true,""IsBoot"":false,""IsHidden"":false,""IsActive"":false},
+ {""DiskNumber"":0,""PartitionNumber"":2,""Offset"":105906176,""Size"":16777216,""Type"":""Reserved"",""GptType"":""{e3c9e316-0b5c-4db8-817d-f92df00215ae}"",""MbrType"":null,""DriveLetter"":"""",""IsSystem"":false,""IsBoot"":false,""IsHidden"":false,""IsActive"":false}],
+""volumes"":[
+ {""DriveLetter"":""C"",""SizeRemaining"":50000000000,""FileSystemLabel"":"""",""FileSystem"":""NTFS""},
+ {""DriveLetter"":""D"",""SizeRemaining"":123456789012,""FileSystemLabel"":""Data"",""FileSystem"":""NTFS""},
+ {""DriveLetter"":""E"",""SizeRemaining"":1000,""FileSystemLabel"":"""",""FileSystem"":""NTFS""}],
+""adapter"":null}";
+
+        [Fact]
+        public void SegmentsFollowDiskOrderWithGapsProtectionWindowsAndFreeSpace()
+        {
+            List<DiskPage.DiskInfo> d = DiskPage.Build(Machine);
+            Assert.Equal(new[] { 0, 1 }, d.Select(x => x.Number));
+            List<DiskPage.Seg> s0 = d[0].Segs, s1 = d[1].Segs;
+            // The 1 MB alignment before EFI is no free segment; the space after Recovery is.
+            Assert.Equal(new[] { "EFI", "MSR", "C: (Windows)", "Recovery", "Chưa cấp phát" }, s0.Select(s => s.Name));
+            Assert.Equal(new[] { true, true, false, true, false }, s0.Select(s => s.Prot != ""));
+            Assert.Equal(new[] { false, false, true, false, false }, s0.Select(s => s.IsWindows));
+            Assert.Equal(new[] { "part", "part", "part", "part", "free" }, s0.Select(s => s.Kind));
+            Assert.Equal(500107862016L - 214871048192L - 629145600L, s0[4].Size);
+            Assert.Equal(50000000000L, s0[2].Free);
+            Assert.Null(s0[0].Free);
+            Assert.Equal(new[] { "Chưa cấp phát", "E:", "D: (Data)", "Chưa cấp phát" }, s1.Select(s => s.Name));
+            Assert.Equal(new[] { 0L, 210763776L, 107584946176L, 429707493376L }, s1.Select(s => s.Offset));
+            Assert.Equal(210763776L, s1[0].Size);
+            Assert.Equal(123456789012L, s1[2].Free);
+            Assert.Equal(new[] { 0, 1, 2, 0 }, s1.Select(s => s.Number));
+        }
+
+        [Fact]
+        public void HealthLogFieldsAreReadAtTheirOffsets()
+        {
+            byte[] b = new byte[512];
+            b[0] = 4; b[1] = 0x2C; b[2] = 0x01; b[3] = 100; b[5] = 3;
+            BitConverter.GetBytes(2000000UL).CopyTo(b, 32);
+            BitConverter.GetBytes(3000000UL).CopyTo(b, 48);
+            BitConverter.GetBytes(42UL).CopyTo(b, 112);
+            BitConverter.GetBytes(10000UL).CopyTo(b, 128);
+            BitConverter.GetBytes(5UL).CopyTo(b, 144);
+            BitConverter.GetBytes(7UL).CopyTo(b, 160);
+            string t = DiskPage.HealthText(b);
+            foreach (string want in new[] { "0x04", "Nhiệt độ: 27 °C", "Dự phòng còn lại: 100%", "Đã dùng: 3% tuổi thọ",
+                "Đã đọc: " + Fmt.Size(1024000000000L), "Đã ghi: " + Fmt.Size(1536000000000L), "Số lần bật: 42",
+                "Thời gian hoạt động: " + Fmt.Hours(10000), "Tắt máy đột ngột: 5", "Lỗi dữ liệu (media errors): 7" })
+                Assert.Contains(want, t);
+        }
+
+        [Fact]
+        public void PageDrawsMapExtendsIntoFreeSpaceAndEndsTestsWithTheirError()
+        {
+            Ui.Hook();
+            using (Env env = new Env())
+            using (MainForm f = new MainForm())
+            {
+                f.Show();
+                Ui.Pump(() => f.CurrentPage is SoftwarePage && !((IPage)f.CurrentPage).IsBusy, 30000);
+                Assert.True(f.ShowPage("disk"));
+                DiskPage page = (DiskPage)f.CurrentPage;
+                DiskMapView map = All<DiskMapView>(page).Single();
+                Assert.True(Ui.Pump(() => Hits(map).Count == 9, 20000));
+                Button ext = Btn(page, "Mở rộng");
+                Click(map, "Recovery");
+                Assert.False(ext.Enabled);                     // protected, though free space follows
+                Click(map, "E:");
+                Assert.False(ext.Enabled);                     // a partition follows
+                Click(map, "D: (Data)");
+                Assert.True(ext.Enabled);
+                Assert.Contains(All<Label>(page), l => l.Text.Contains("Disk 1 · D: (Data) (phân vùng 2)"));
+                DiskPage.Seg old = map.Selected;
+                using (Ui.Answer(DialogResult.Yes))
+                {
+                    ext.PerformClick();
+                    Assert.True(Ui.Pump(() => env.Lines().Any(l => l.Contains("Resize-Partition")), 20000));
+                }
+                string line = env.Lines().Single(l => l.Contains("Resize-Partition"));
+                Assert.StartsWith("powershell.exe: ", line);
+                Assert.Contains("Resize-Partition -DiskNumber 1 -PartitionNumber 2 -Size (Get-PartitionSupportedSize -DiskNumber 1 -PartitionNumber 2).SizeMax", line);
+                // The map is read again and the same partition stays selected, as an instance of the new data.
+                Assert.True(Ui.Pump(() => map.Selected != null && !ReferenceEquals(map.Selected, old) && !page.IsBusy, 20000));
+                Assert.Equal("D: (Data)", map.Selected.Name);
+                Assert.Equal("free", map.Next(map.Selected).Kind);
+
+                // Under Mono kernel32 is missing: the quick read starts, ends and shows its error.
+                LogPanel logp = All<LogPanel>(page).Single();
+                Btn(page, "Đọc nhanh (mẫu)").PerformClick();
+                Assert.True(page.IsBusy);
+                Assert.True(Ui.Pump(() => !page.IsBusy, 20000));
+                Assert.StartsWith("✗ ", logp.Now.Text);
+                Assert.Contains(All<Label>(page), l => l.Text.Contains("\r\nLỗi: " + logp.Now.Text.Substring(2)));
+                Assert.True(Btn(page, "Đọc nhanh (mẫu)").Enabled);
+
+                Btn(page, "Sức khỏe NVMe").PerformClick();
+                Assert.Contains(All<Label>(page), l => l.Text.StartsWith("Không đọc được nhật ký sức khỏe của Disk 1"));
+                Assert.Empty(Ui.Errors);
+            }
+        }
+
+        static IEnumerable<T> All<T>(Control c) where T : Control
+        {
+            foreach (Control k in c.Controls)
+            {
+                if (k is T) yield return (T)k;
+                foreach (T t in All<T>(k)) yield return t;
+            }
+        }
+
+        static Button Btn(Control page, string text) { return All<Button>(page).Single(b => b.Text == text); }
+
+        static List<KeyValuePair<Rectangle, DiskPage.Seg>> Hits(DiskMapView m)
+        {
+            return (List<KeyValuePair<Rectangle, DiskPage.Seg>>)typeof(DiskMapView).GetField("hits", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
+        }
+
+        // A left click in the middle of the named box, as the user would make it.
+        static void Click(DiskMapView m, string name)
+        {
+            Rectangle r = Hits(m).First(h => h.Value.Name == name).Key;
+            typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(m, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
+        }
+
+        // The machine file and stub log of this test. Until stubs/ holds the PowerShell stand-in, a minimal one that
+        // follows the same contract (Get-Disk scripts answered from $MIRORIA_MACHINE, others logged) goes first on PATH.
+        sealed class Env : IDisposable
+        {
+            const string Stand = @"#!/usr/bin/env python3
+# Test-only stand-in for powershell.exe (see the PowerShell stand-in contract).
+import sys, os, json, base64
+a = sys.argv[1:]
+s = base64.b64decode(a[a.index('-EncodedCommand') + 1]).decode('utf-16-le')
+if 'Get-Disk' in s:
+    m = json.load(open(os.environ['MIRORIA_MACHINE']))
+    print(json.dumps({k: m.get(k) or [] for k in ('disks', 'partitions', 'volumes')}, separators=(',', ':')))
+else:
+    with open(os.environ.get('MIRORIA_STUB_LOG', '/tmp/miroria-stubs.log'), 'a') as f:
+        f.write('powershell.exe: ' + s.replace('\r\n', ' ').replace('\n', ' ') + '\n')
+";
+            readonly string dir = Path.Combine(Path.GetTempPath(), "miroria-disk-" + Guid.NewGuid().ToString("N"));
+            readonly string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+            string Log { get { return Path.Combine(dir, "stubs.log"); } }
+
+            public Env()
+            {
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "machine.json"), Machine);
+                Environment.SetEnvironmentVariable("MIRORIA_MACHINE", Path.Combine(dir, "machine.json"));
+                Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", Log);
+                if (path.Split(':').Any(p => p != "" && File.Exists(Path.Combine(p, "powershell.exe")))) return;
+                string ps = Path.Combine(dir, "powershell.exe");
+                File.WriteAllText(ps, Stand);
+                Process.Start("chmod", "+x " + ps).WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            }
+
+            public string[] Lines() { return File.Exists(Log) ? File.ReadAllLines(Log) : new string[0]; }
+
+            public void Dispose()
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("MIRORIA_MACHINE", null);
+                Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", null);
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+    }
+}
