@@ -143,24 +143,10 @@ namespace MiroRia.Tests
                 .Invoke(m, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
         }
 
-        // The machine file and stub log of this test. Until stubs/ holds the PowerShell stand-in, a minimal one that
-        // follows the same contract (Get-Disk scripts answered from $MIRORIA_MACHINE, others logged) goes first on PATH.
+        // The machine file and stub log of this test, for the PowerShell stand-in in stubs/.
         sealed class Env : IDisposable
         {
-            const string Stand = @"#!/usr/bin/env python3
-# Test-only stand-in for powershell.exe (see the PowerShell stand-in contract).
-import sys, os, json, base64
-a = sys.argv[1:]
-s = base64.b64decode(a[a.index('-EncodedCommand') + 1]).decode('utf-16-le')
-if 'Get-Disk' in s:
-    m = json.load(open(os.environ['MIRORIA_MACHINE']))
-    print(json.dumps({k: m.get(k) or [] for k in ('disks', 'partitions', 'volumes')}, separators=(',', ':')))
-else:
-    with open(os.environ.get('MIRORIA_STUB_LOG', '/tmp/miroria-stubs.log'), 'a') as f:
-        f.write('powershell.exe: ' + s.replace('\r\n', ' ').replace('\n', ' ') + '\n')
-";
             readonly string dir = Path.Combine(Path.GetTempPath(), "miroria-disk-" + Guid.NewGuid().ToString("N"));
-            readonly string path = Environment.GetEnvironmentVariable("PATH") ?? "";
             string Log { get { return Path.Combine(dir, "stubs.log"); } }
 
             public Env()
@@ -169,18 +155,12 @@ else:
                 File.WriteAllText(Path.Combine(dir, "machine.json"), Machine);
                 Environment.SetEnvironmentVariable("MIRORIA_MACHINE", Path.Combine(dir, "machine.json"));
                 Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", Log);
-                if (path.Split(':').Any(p => p != "" && File.Exists(Path.Combine(p, "powershell.exe")))) return;
-                string ps = Path.Combine(dir, "powershell.exe");
-                File.WriteAllText(ps, Stand);
-                Process.Start("chmod", "+x " + ps).WaitForExit();
-                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
             }
 
             public string[] Lines() { return File.Exists(Log) ? File.ReadAllLines(Log) : new string[0]; }
 
             public void Dispose()
             {
-                Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("MIRORIA_MACHINE", null);
                 Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", null);
                 try { Directory.Delete(dir, true); } catch { }
