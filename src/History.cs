@@ -44,9 +44,9 @@ namespace MiroRia
         public ChangeRecord() { reg = new List<RegVal>(); svc = new List<SvcState>(); extra = new Dictionary<string, string>(); }
 
         /// <summary>
-        /// Returns null for a missing key.
+        /// Returns null for a missing key. (Not named Extra: Mono's JavaScriptSerializer then leaves extra empty on load.)
         /// </summary>
-        public string Extra(string k) { string v; return extra.TryGetValue(k, out v) ? v : null; }
+        public string ExtraValue(string k) { string v; return extra.TryGetValue(k, out v) ? v : null; }
     }
 
     /// <summary>Lưu/đọc lịch sử thay đổi vào history.json trong thư mục dữ liệu.</summary>
