@@ -18,6 +18,14 @@ namespace MiroRia.Tests
         public static readonly List<Exception> Errors = new List<Exception>();
         static bool hooked;
 
+        // Tests reach this machine only: a main window whose settings still name the default catalog server gets a
+        // closed port on 127.0.0.1 instead.
+        static Ui()
+        {
+            AppConfig c = AppConfig.Load();
+            if (c.CatalogUrl == AppInfo.DefaultCatalogUrl) { c.CatalogUrl = "http://127.0.0.1:9/software-catalog.json"; c.Save(); }
+        }
+
         public static void Hook()
         {
             if (hooked) return;
