@@ -4,9 +4,10 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v cabextract >/dev/null \
-   || ! command -v wimlib-imagex >/dev/null || ! command -v gcc >/dev/null || ! command -v python3 >/dev/null || ! command -v gcab >/dev/null; then
+   || ! command -v wimlib-imagex >/dev/null || ! command -v gcc >/dev/null || ! command -v python3 >/dev/null || ! command -v gcab >/dev/null \
+   || ! fc-list 2>/dev/null | grep Symbola >/dev/null; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth cabextract wimtools gcc python3 gcab
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth cabextract wimtools gcc python3 gcab fonts-symbola
 fi
 mkdir -p stubs/lib
 gcc -shared -fPIC -O2 -o stubs/lib/libuser32.so stubs/native.c
