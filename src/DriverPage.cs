@@ -12,7 +12,7 @@ namespace MiroRia
         const int ColStatus = 4;
 
         private readonly ListView list;
-        private readonly RoundButton bScan, bAll, bBackup, bRestore, bInstall, bStop;
+        private readonly RoundButton bScan, bBackup, bRestore, bInstall, bStop;
         private readonly Label lblInfo, lblMissing;
         private readonly LogPanel logp;
         private bool busy, stop, loadedOnce;
@@ -27,14 +27,13 @@ namespace MiroRia
         {
             FlowLayoutPanel bar = Theme.Toolbar();
             bScan = Theme.Btn("Driver trên máy", false, "\uE72C");
-            bAll = Theme.Btn("Chọn tất cả", false, "\uE73A");
             bBackup = Theme.Btn("Sao lưu", true, "\uE74E");
             bRestore = Theme.Btn("Khôi phục", false, "\uE777");
             bInstall = Theme.Btn("Cài driver đã chọn", true, "\uE896");
             bInstall.Visible = false;
             bStop = Theme.Btn("Dừng", false, "\uE71A");
             bStop.Visible = false;
-            bar.Controls.AddRange(new Control[] { bScan, bAll, bBackup, bRestore, bInstall, bStop });
+            bar.Controls.AddRange(new Control[] { bScan, bBackup, bRestore, bInstall, bStop });
 
             lblInfo = new Label();
             lblMissing = new Label();
@@ -65,12 +64,6 @@ namespace MiroRia
             Controls.Add(logp);
 
             bScan.Click += delegate { var t = Rescan(); };
-            bAll.Click += delegate
-            {
-                bool any = false;
-                foreach (ListViewItem row in list.Items) if (!row.Checked) any = true;
-                foreach (ListViewItem row in list.Items) row.Checked = any;
-            };
             bBackup.Click += delegate
             {
                 if (!AnyChecked()) return;
@@ -97,7 +90,7 @@ namespace MiroRia
         private void SetBusy(bool b)
         {
             busy = b;
-            bScan.Enabled = !b; bAll.Enabled = !b; bBackup.Enabled = !b; bRestore.Enabled = !b; bInstall.Enabled = !b;
+            bScan.Enabled = !b; bBackup.Enabled = !b; bRestore.Enabled = !b; bInstall.Enabled = !b;
             bStop.Visible = b; bStop.Enabled = b;
         }
 
