@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # The README's test command: installs what a fresh Debian machine lacks, builds the native stand-ins, then
-# builds the program and runs its tests under Mono and Xvfb with stubs/ on PATH and LD_LIBRARY_PATH.
+# builds the program and runs its tests under Mono and Xvfb with the stand-ins in place (stubs/env.sh).
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v cabextract >/dev/null \
@@ -9,8 +9,5 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth cabextract wimtools gcc python3 gcab fonts-symbola
 fi
-mkdir -p stubs/lib
-gcc -shared -fPIC -O2 -o stubs/lib/libuser32.so stubs/native.c
-gcc -shared -fPIC -O2 -o stubs/lib/libwintrust.so stubs/native.c
-export PATH="$PWD/stubs:$PATH" LD_LIBRARY_PATH="$PWD/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+. stubs/env.sh
 xvfb-run -a dotnet test tests/MiroRia.Tests

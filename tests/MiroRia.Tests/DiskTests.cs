@@ -10,13 +10,16 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class DiskTests
     {
-        // Disk 0: EFI, MSR, C: (Windows), Recovery, then free space. Disk 1: a free gap before E:, E:, D:, free space.
-        // Partitions are listed out of disk order on purpose.
+        // Disk 0: EFI, MSR, C: (Windows), Recovery, then free space; a bad area and NVMe health values. Disk 1: a free
+        // gap before E:, E:, D:, free space; no health log. Partitions are listed out of disk order on purpose.
         const string Machine = @"{""disks"":[
  {""Number"":1,""FriendlyName"":""WDC WD10EZEX"",""Size"":1000204886016,""PartitionStyle"":""GPT""},
- {""Number"":0,""FriendlyName"":""Samsung SSD 980 500GB"",""Size"":500107862016,""PartitionStyle"":""GPT""}],
+ {""Number"":0,""FriendlyName"":""Samsung SSD 980 500GB"",""Size"":500107862016,""PartitionStyle"":""GPT"",""BadMB"":[[282240,32]],
+  ""Health"":{""CriticalWarning"":4,""Temperature"":27,""AvailableSpare"":100,""PercentageUsed"":3,""DataUnitsRead"":2000000,
+  ""DataUnitsWritten"":3000000,""PowerCycles"":42,""PowerOnHours"":10000,""UnsafeShutdowns"":5,""MediaErrors"":7}}],
 ""partitions"":[
  {""DiskNumber"":1,""PartitionNumber"":2,""Offset"":107584946176,""Size"":322122547200,""Type"":""Basic"",""GptType"":""{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}"",""MbrType"":null,""DriveLetter"":""D"",""IsSystem"":false,""IsBoot"":false,""IsHidden"":false,""IsActive"":false},
  {""DiskNumber"":1,""PartitionNumber"":1,""Offset"":210763776,""Size"":107374182400,""Type"":""Basic"",""GptType"":""{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}"",""MbrType"":null,""DriveLetter"":""E"",""IsSystem"":false,""IsBoot"":false,""IsHidden"":false,""IsActive"":false},
@@ -27,7 +30,7 @@ namespace MiroRia.Tests
 ""volumes"":[
  {""DriveLetter"":""C"",""SizeRemaining"":50000000000,""FileSystemLabel"":"""",""FileSystem"":""NTFS""},
  {""DriveLetter"":""D"",""SizeRemaining"":123456789012,""FileSystemLabel"":""Data"",""FileSystem"":""NTFS""},
- {""DriveLetter"":""E"",""SizeRemaining"":1000,""FileSystemLabel"":"""",""FileSystem"":""NTFS""}],
+ {""DriveLetter"":""E"",""SizeRemaining"":16777216,""FileSystemLabel"":"""",""FileSystem"":""NTFS""}],
 ""adapter"":null}";
 
         [Fact]
@@ -52,36 +55,13 @@ namespace MiroRia.Tests
         }
 
         [Fact]
-        public void HealthLogFieldsAreReadAtTheirOffsets()
+        public void PageDrawsMapAndExtendsIntoFreeSpace()
         {
-            byte[] b = new byte[512];
-            b[0] = 4; b[1] = 0x2C; b[2] = 0x01; b[3] = 100; b[5] = 3;
-            BitConverter.GetBytes(2000000UL).CopyTo(b, 32);
-            BitConverter.GetBytes(3000000UL).CopyTo(b, 48);
-            BitConverter.GetBytes(42UL).CopyTo(b, 112);
-            BitConverter.GetBytes(10000UL).CopyTo(b, 128);
-            BitConverter.GetBytes(5UL).CopyTo(b, 144);
-            BitConverter.GetBytes(7UL).CopyTo(b, 160);
-            string t = DiskPage.HealthText(b);
-            foreach (string want in new[] { "0x04", "Nhiệt độ: 27 °C", "Dự phòng còn lại: 100%", "Đã dùng: 3% tuổi thọ",
-                "Đã đọc: " + Fmt.Size(1024000000000L), "Đã ghi: " + Fmt.Size(1536000000000L), "Số lần bật: 42",
-                "Thời gian hoạt động: " + Fmt.Hours(10000), "Tắt máy đột ngột: 5", "Lỗi dữ liệu (media errors): 7" })
-                Assert.Contains(want, t);
-        }
-
-        [Fact]
-        public void PageDrawsMapExtendsIntoFreeSpaceAndEndsTestsWithTheirError()
-        {
-            Ui.Hook();
             using (Env env = new Env())
             using (MainForm f = new MainForm())
             {
-                f.Show();
-                Ui.Pump(() => f.CurrentPage is SoftwarePage && !((IPage)f.CurrentPage).IsBusy, 30000);
-                Assert.True(f.ShowPage("disk"));
-                DiskPage page = (DiskPage)f.CurrentPage;
+                DiskPage page = Open(f);
                 DiskMapView map = All<DiskMapView>(page).Single();
-                Assert.True(Ui.Pump(() => Hits(map).Count == 9, 20000));
                 Button ext = Btn(page, "Mở rộng");
                 Click(map, "Recovery");
                 Assert.False(ext.Enabled);                     // protected, though free space follows
@@ -104,19 +84,69 @@ namespace MiroRia.Tests
                 Assert.Equal("D: (Data)", map.Selected.Name);
                 Assert.Equal("free", map.Next(map.Selected).Kind);
 
-                // Under Mono kernel32 is missing: the quick read starts, ends and shows its error.
+                Assert.Empty(Ui.Errors);
+            }
+        }
+
+        [Fact]
+        public void SurfaceTestsAndNvmeHealthRunOnTheStandInDisks()
+        {
+            using (Env env = new Env())
+            using (MainForm f = new MainForm())
+            {
+                DiskPage page = Open(f);
+                DiskMapView map = All<DiskMapView>(page).Single();
                 LogPanel logp = All<LogPanel>(page).Single();
-                Btn(page, "Đọc nhanh (mẫu)").PerformClick();
-                Assert.True(page.IsBusy);
+
+                // The fixed seed samples MB 282,249 first, inside the bad area of disk 0; no other sample falls there.
+                Click(map, "C: (Windows)");
+                Run(page, "Đọc nhanh (mẫu)");
+                Assert.StartsWith("⚠ Xong, có 1 lỗi · ", logp.Now.Text);
+                Assert.Contains(All<Label>(page), l => l.Text.Contains("Lỗi đọc: 1 ·") && l.Text.Contains(string.Format("Vị trí lỗi: {0:N0} MB (lỗi 23)", 282249)));
+
+                Btn(page, "Đọc toàn bộ ổ").PerformClick();
+                Ui.Pump(() => false, 1500);
+                Btn(page, "Dừng").PerformClick();
                 Assert.True(Ui.Pump(() => !page.IsBusy, 20000));
-                Assert.StartsWith("✗ ", logp.Now.Text);
-                Assert.Contains(All<Label>(page), l => l.Text.Contains("\r\nLỗi: " + logp.Now.Text.Substring(2)));
-                Assert.True(Btn(page, "Đọc nhanh (mẫu)").Enabled);
+                Assert.StartsWith("Đã dừng · ", logp.Now.Text);
+
+                // E: has 16 MB free, so 8 MB are written, read back and compared, then the file is deleted.
+                Click(map, "E:");
+                Run(page, "Ghi & kiểm file thử");
+                Assert.StartsWith("✓ Xong, không có lỗi · ", logp.Now.Text);
+                Assert.Contains(All<Label>(page), l => l.Text.StartsWith("Đọc lại & so sánh   100%   (" + Fmt.Size(16777216) + " / "));
+                Assert.False(File.Exists(@"E:\MiroRia_kiemtra.tmp"));
 
                 Btn(page, "Sức khỏe NVMe").PerformClick();
                 Assert.Contains(All<Label>(page), l => l.Text.StartsWith("Không đọc được nhật ký sức khỏe của Disk 1"));
+                Click(map, "C: (Windows)");
+                Btn(page, "Sức khỏe NVMe").PerformClick();
+                string t = All<Label>(page).Single(l => l.Text.StartsWith("Sức khỏe NVMe - Disk 0")).Text;
+                foreach (string want in new[] { "0x04", "Nhiệt độ: 27 °C", "Dự phòng còn lại: 100%", "Đã dùng: 3% tuổi thọ",
+                    "Đã đọc: " + Fmt.Size(1024000000000L), "Đã ghi: " + Fmt.Size(1536000000000L), "Số lần bật: 42",
+                    "Thời gian hoạt động: " + Fmt.Hours(10000), "Tắt máy đột ngột: 5", "Lỗi dữ liệu (media errors): 7" })
+                    Assert.Contains(want, t);
                 Assert.Empty(Ui.Errors);
             }
+        }
+
+        // The main window on the disk page, once the map of the test's machine is drawn.
+        static DiskPage Open(MainForm f)
+        {
+            Ui.Hook();
+            f.Show();
+            Ui.Pump(() => f.CurrentPage is SoftwarePage && !((IPage)f.CurrentPage).IsBusy, 30000);
+            Assert.True(f.ShowPage("disk"));
+            DiskPage page = (DiskPage)f.CurrentPage;
+            Assert.True(Ui.Pump(() => Hits(All<DiskMapView>(page).Single()).Count == 9, 20000));
+            return page;
+        }
+
+        static void Run(DiskPage page, string button)
+        {
+            Btn(page, button).PerformClick();
+            Assert.True(page.IsBusy);
+            Assert.True(Ui.Pump(() => !page.IsBusy, 60000));
         }
 
         static IEnumerable<T> All<T>(Control c) where T : Control
@@ -143,7 +173,7 @@ namespace MiroRia.Tests
                 .Invoke(m, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
         }
 
-        // The machine file and stub log of this test, for the PowerShell stand-in in stubs/.
+        // The machine file, stub log and disk images of this test, for the PowerShell and kernel32 stand-ins in stubs/.
         sealed class Env : IDisposable
         {
             readonly string dir = Path.Combine(Path.GetTempPath(), "miroria-disk-" + Guid.NewGuid().ToString("N"));
@@ -155,6 +185,7 @@ namespace MiroRia.Tests
                 File.WriteAllText(Path.Combine(dir, "machine.json"), Machine);
                 Environment.SetEnvironmentVariable("MIRORIA_MACHINE", Path.Combine(dir, "machine.json"));
                 Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", Log);
+                Environment.SetEnvironmentVariable("MIRORIA_DISKS", dir);
             }
 
             public string[] Lines() { return File.Exists(Log) ? File.ReadAllLines(Log) : new string[0]; }
@@ -163,6 +194,7 @@ namespace MiroRia.Tests
             {
                 Environment.SetEnvironmentVariable("MIRORIA_MACHINE", null);
                 Environment.SetEnvironmentVariable("MIRORIA_STUB_LOG", null);
+                Environment.SetEnvironmentVariable("MIRORIA_DISKS", null);
                 try { Directory.Delete(dir, true); } catch { }
             }
         }

@@ -12,6 +12,7 @@ namespace MiroRia.Tests
 {
     // Each test runs in its own temp working directory, where DriverTool's INF folder and
     // "DriverStore\FileRepository" (one name under Mono) resolve.
+    [Collection("app")]
     public class DriverTests : IDisposable
     {
         const string Repo = "DriverStore\\FileRepository", Pkg = "x.inf_amd64_0123456789abcdef";

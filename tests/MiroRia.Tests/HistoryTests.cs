@@ -7,6 +7,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class HistoryTests
     {
         [Fact]

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class InstallTests
     {
         static byte[] Zip()

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class LoginTests
     {
         [Fact]

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class MainFormTests
     {
         [Fact]

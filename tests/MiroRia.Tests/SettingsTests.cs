@@ -5,6 +5,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class SettingsTests
     {
         [Fact]

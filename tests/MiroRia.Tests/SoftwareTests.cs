@@ -69,6 +69,7 @@ namespace MiroRia.Tests
         }
     }
 
+    [Collection("app")]
     public class SoftwareTests
     {
         static readonly string SheetCache = Path.Combine(AppConfig.DataDir, "sheet_cache.csv");

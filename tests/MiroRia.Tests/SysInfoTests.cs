@@ -5,6 +5,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class SysInfoTests
     {
         const string Key = @"SYSTEM\CurrentControlSet\Control\SecureBoot";

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class TaskTests
     {
         const string SessionManager = @"SYSTEM\CurrentControlSet\Control\Session Manager";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -17,14 +18,6 @@ namespace MiroRia.Tests
     {
         public static readonly List<Exception> Errors = new List<Exception>();
         static bool hooked;
-
-        // Tests reach this machine only: a main window whose settings still name the default catalog server gets a
-        // closed port on 127.0.0.1 instead.
-        static Ui()
-        {
-            AppConfig c = AppConfig.Load();
-            if (c.CatalogUrl == AppInfo.DefaultCatalogUrl) { c.CatalogUrl = "http://127.0.0.1:9/software-catalog.json"; c.Save(); }
-        }
 
         public static void Hook()
         {
@@ -69,6 +62,37 @@ namespace MiroRia.Tests
                 Thread.Sleep(15);
             }
             return until();
+        }
+    }
+
+    // Every test class is in this collection, so its fixture is made before the first test and disposed after the last.
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<DataFolder> { }
+
+    // Keeps the program's data folder as the tests found it: its own files are put back, and what the tests added,
+    // in it or in its folders, is removed. Meanwhile the settings name a closed port on 127.0.0.1 as the catalog
+    // server, so that main windows reach this machine only.
+    public sealed class DataFolder : IDisposable
+    {
+        readonly string dir = AppConfig.DataDir;
+        readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        readonly HashSet<string> known;
+
+        public DataFolder()
+        {
+            known = Directory.Exists(dir) ? new HashSet<string>(Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories)) : null;
+            if (known != null) foreach (string p in Directory.GetFiles(dir)) files[p] = File.ReadAllBytes(p);
+            AppConfig c = AppConfig.Load();
+            c.CatalogUrl = "http://127.0.0.1:9/software-catalog.json";
+            c.Save();
+        }
+
+        public void Dispose()
+        {
+            if (known == null) { Directory.Delete(dir, true); return; }
+            foreach (string p in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) if (!known.Contains(p)) File.Delete(p);
+            foreach (string d in Directory.GetDirectories(dir, "*", SearchOption.AllDirectories).Reverse()) if (!known.Contains(d)) Directory.Delete(d);
+            foreach (var kv in files) File.WriteAllBytes(kv.Key, kv.Value);
         }
     }
 

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace MiroRia.Tests
 {
+    [Collection("app")]
     public class WinIsoTests
     {
         static string F(string name, string lang, string langName, string edition, string arch, string url, long size)
