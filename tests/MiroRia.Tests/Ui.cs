@@ -69,19 +69,22 @@ namespace MiroRia.Tests
     [CollectionDefinition("app")]
     public class AppCollection : ICollectionFixture<DataFolder> { }
 
-    // Keeps the program's data folder as the tests found it: its own files are put back, and what the tests added,
-    // in it or in its folders, is removed. Meanwhile the settings name a closed port on 127.0.0.1 as the catalog
-    // server, so that main windows reach this machine only.
+    // Keeps the program's data folder as the tests found it: its files are put back, and what the tests added is
+    // removed. Meanwhile the settings name a closed port on 127.0.0.1 as the catalog server, so that main windows
+    // reach this machine only.
     public sealed class DataFolder : IDisposable
     {
         readonly string dir = AppConfig.DataDir;
-        readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
-        readonly HashSet<string> known;
+        readonly Dictionary<string, byte[]> files;
+        readonly string[] dirs;
 
         public DataFolder()
         {
-            known = Directory.Exists(dir) ? new HashSet<string>(Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories)) : null;
-            if (known != null) foreach (string p in Directory.GetFiles(dir)) files[p] = File.ReadAllBytes(p);
+            if (Directory.Exists(dir))
+            {
+                files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).ToDictionary(p => p, File.ReadAllBytes);
+                dirs = Directory.GetDirectories(dir, "*", SearchOption.AllDirectories);
+            }
             AppConfig c = AppConfig.Load();
             c.CatalogUrl = "http://127.0.0.1:9/software-catalog.json";
             c.Save();
@@ -89,9 +92,9 @@ namespace MiroRia.Tests
 
         public void Dispose()
         {
-            if (known == null) { Directory.Delete(dir, true); return; }
-            foreach (string p in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) if (!known.Contains(p)) File.Delete(p);
-            foreach (string d in Directory.GetDirectories(dir, "*", SearchOption.AllDirectories).Reverse()) if (!known.Contains(d)) Directory.Delete(d);
+            if (files == null) { Directory.Delete(dir, true); return; }
+            foreach (string p in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) if (!files.ContainsKey(p)) File.Delete(p);
+            foreach (string d in Directory.GetDirectories(dir, "*", SearchOption.AllDirectories).Reverse()) if (!dirs.Contains(d)) Directory.Delete(d);
             foreach (var kv in files) File.WriteAllBytes(kv.Key, kv.Value);
         }
     }
