@@ -5,7 +5,8 @@
    that stubs/powershell.exe makes from the machine description, with diskN.txt beside it: "bad FIRST END" byte
    ranges where reads fail with ERROR_CRC, and "health ..." values for the NVMe SMART / Health log. Any other name
    is that name in the working folder. A handle keeps the name, access and position; each read or write opens
-   the file for that call, because Mono closes a SafeFileHandle by itself and never calls CloseHandle.
+   the file for that call, because Mono closes a SafeFileHandle by itself and never calls CloseHandle (so it is
+   not here). SetFilePointerEx moves from the start or the current position.
    Errors are set in errno, which Mono hands to Marshal.GetLastWin32Error. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -16,7 +17,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/stat.h>
 #include <unistd.h>
 
 #define GENERIC_READ 0x80000000u
@@ -113,18 +113,6 @@ void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *s
     return h;
 }
 
-int CloseHandle(void *h)
-{
-    File *f = get(h);
-    if (!f) return fail(6);
-    pthread_mutex_lock(&lock);
-    files[-(intptr_t)h - 2] = NULL;
-    pthread_mutex_unlock(&lock);
-    free(f->path);
-    free(f);
-    return 1;
-}
-
 static int transfer(void *h, void *buf, uint32_t n, uint32_t *done, int write)
 {
     File *f = get(h);
@@ -151,10 +139,9 @@ int WriteFile(void *h, void *buf, uint32_t n, uint32_t *done, void *overlapped) 
 int SetFilePointerEx(void *h, int64_t distance, int64_t *newPos, uint32_t method)
 {
     File *f = get(h);
-    struct stat st;
     if (!f) return fail(6);
-    int64_t base = method == 0 ? 0 : method == 1 ? f->pos : stat(f->path, &st) == 0 ? st.st_size : -1;
-    if (method > 2 || base < 0) return fail(87);
+    if (method > 1) return fail(87);
+    int64_t base = method == 0 ? 0 : f->pos;
     if (base + distance < 0) return fail(131);
     f->pos = base + distance;
     if (newPos) *newPos = f->pos;
