@@ -130,7 +130,7 @@ namespace MiroRia
             }
             else fill = new Rectangle(0, 0, (int)((Width - 1) * value / 100.0), Height - 1);
             if (fill.Width <= 0) return;
-            g.SetClip(Theme.Round(outer, rad));
+            using (GraphicsPath clip = Theme.Round(outer, rad)) g.SetClip(clip);
             using (GraphicsPath gp = Theme.Round(fill, rad))
             using (LinearGradientBrush b = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, Width), Height), Theme.Sky, Theme.Primary, 0F))
                 g.FillPath(b, gp);
@@ -364,7 +364,8 @@ namespace MiroRia
             string bak = old + ".old";
             if (File.Exists(bak)) File.Delete(bak);
             File.Move(old, bak);
-            try { File.Copy(newFile, old, true); }
+            // The copy would keep the download's write time; JustUpdated wants one under ten minutes old.
+            try { File.Copy(newFile, old, true); File.SetLastWriteTime(old, DateTime.Now); }
             catch
             {
                 // Doi file that bai: tra exe cu ve cho.

@@ -59,8 +59,10 @@ namespace MiroRia
                         if (eq <= 0) continue;
                         string key = t.Substring(0, eq).Trim();
                         string val = t.Substring(eq + 1);
-                        int semi = val.IndexOf(';');
-                        if (semi >= 0 && val.IndexOf('"') < 0) val = val.Substring(0, semi);
+                        // A comment starts at the first ';' outside quotes.
+                        int semi = -1; bool quoted = false;
+                        for (int i = 0; i < val.Length && semi < 0; i++) { if (val[i] == '"') quoted = !quoted; else if (val[i] == ';' && !quoted) semi = i; }
+                        if (semi >= 0) val = val.Substring(0, semi);
                         val = val.Trim().Trim('"').Trim();
                         if (sec == "version")
                         {
@@ -247,7 +249,7 @@ namespace MiroRia
                         if (!string.IsNullOrEmpty(name))
                         {
                             if (string.IsNullOrEmpty(e.Devices)) e.Devices = name;
-                            else if (e.Devices.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0)
+                            else if (("; " + e.Devices + "; ").IndexOf("; " + name + "; ", StringComparison.OrdinalIgnoreCase) < 0)
                                 e.Devices += "; " + name;
                         }
                         if (string.IsNullOrEmpty(e.Provider)) e.Provider = mo["DriverProviderName"] as string;

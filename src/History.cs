@@ -55,14 +55,16 @@ namespace MiroRia
         private static string PathFile { get { return System.IO.Path.Combine(AppConfig.DataDir, "history.json"); } }
         private static readonly object gate = new object();
 
-        public static List<ChangeRecord> Load()
+        // forWrite: Add and MarkUndone save the list back, so a read or parse error is thrown
+        // instead of giving an empty list that would overwrite the history.
+        public static List<ChangeRecord> Load(bool forWrite = false)
         {
             lock (gate)
             {
                 try
                 {
-                    // A missing file and any read or parse error both give an empty list, with
-                    // errors logged, so callers never get null.
+                    // A missing file gives an empty list, and so does a read or parse error
+                    // (logged) unless forWrite, so callers never get null.
                     if (!File.Exists(PathFile)) return new List<ChangeRecord>();
                     System.Web.Script.Serialization.JavaScriptSerializer j = new System.Web.Script.Serialization.JavaScriptSerializer();
                     // JavaScriptSerializer's default limit is about 2 million characters. Load and
@@ -71,7 +73,7 @@ namespace MiroRia
                     List<ChangeRecord> l = j.Deserialize<List<ChangeRecord>>(File.ReadAllText(PathFile, Encoding.UTF8));
                     return l ?? new List<ChangeRecord>();
                 }
-                catch (Exception ex) { Logger.Write("Đọc lịch sử lỗi: " + ex.Message); return new List<ChangeRecord>(); }
+                catch (Exception ex) { Logger.Write("Đọc lịch sử lỗi: " + ex.Message); if (forWrite) throw; return new List<ChangeRecord>(); }
             }
         }
 
@@ -89,11 +91,15 @@ namespace MiroRia
 
         public static void Add(ChangeRecord r)
         {
-            List<ChangeRecord> l = Load();
-            l.Add(r);
-            // Keeps the newest 500. With 503 records, the 3 oldest at the front are removed.
-            if (l.Count > 500) l.RemoveRange(0, l.Count - 500);
-            Save(l);
+            // The gate is held from load to save, so two writers can't lose each other's change.
+            lock (gate)
+            {
+                List<ChangeRecord> l = Load(true);
+                l.Add(r);
+                // Keeps the newest 500. With 503 records, the 3 oldest at the front are removed.
+                if (l.Count > 500) l.RemoveRange(0, l.Count - 500);
+                Save(l);
+            }
         }
 
         /// <summary>Bản ghi chưa hoàn tác, mới nhất, của 1 việc.</summary>
@@ -107,10 +113,13 @@ namespace MiroRia
 
         public static void MarkUndone(string id)
         {
-            List<ChangeRecord> l = Load();
-            // Marks every record with this id, and saves even if none matched.
-            foreach (ChangeRecord r in l) if (r.id == id) r.undone = true;
-            Save(l);
+            lock (gate)
+            {
+                List<ChangeRecord> l = Load(true);
+                // Marks every record with this id, and saves even if none matched.
+                foreach (ChangeRecord r in l) if (r.id == id) r.undone = true;
+                Save(l);
+            }
         }
     }
 }

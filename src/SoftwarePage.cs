@@ -44,6 +44,8 @@ namespace MiroRia
         /// the list is rebuilt without a search.
         /// </summary>
         private readonly HashSet<string> openGroups = new HashSet<string>();
+        // The search the list was last built with: by the time BuildList runs, the box may already be cleared.
+        private string shownFilter = "";
 
         private readonly ContextMenuStrip verMenu = new ContextMenuStrip();
         private readonly ContextMenuStrip allVerMenu = new ContextMenuStrip();
@@ -308,6 +310,7 @@ namespace MiroRia
             // The fold state must be read before Groups.Clear, because the new ListViewGroup
             // objects start without it.
             RememberFold();
+            shownFilter = filter;
             groupHeaderShown.Clear();
             list.BeginUpdate();
             list.Items.Clear();
@@ -354,7 +357,7 @@ namespace MiroRia
         {
             // Not recorded during a search, since the forced expansion would overwrite the user's
             // fold state.
-            if (search.Text.Trim().Length > 0) return;
+            if (shownFilter.Length > 0) return;
             foreach (ListViewGroup g in list.Groups)
             {
                 if (LvGroups.IsCollapsed(list, g)) openGroups.Remove(g.Name);

@@ -220,27 +220,30 @@ namespace MiroRia {
             // 0 = BIOS (etfsboot), 239 (0xEF) = UEFI (efisys)
             var bootStreams = new List<object>();        // đóng lại sau khi ghi xong ISO
             var opts = new List<object>();
-            string bios = Path.Combine(mediaDir, @"boot\etfsboot.com");
-            string uefi = Path.Combine(mediaDir, @"efi\microsoft\boot\efisys.bin");
-            // BIOS is added before UEFI, so when both exist it is the first boot entry. Either one
-            // alone is accepted.
-            if (File.Exists(bios)) opts.Add(BootOpt(bios, 0, bootStreams));
-            if (File.Exists(uefi)) opts.Add(BootOpt(uefi, 0xef, bootStreams));
-            if (opts.Count == 0) throw new Exception("Thiếu file khởi động (etfsboot.com / efisys.bin) trong bộ cài.");
-            fsi.BootImageOptionsArray = opts.ToArray();
-
-            fsi.Root.AddTree(mediaDir, false);
-            dynamic result = fsi.CreateResultImage();
-            var stream = (System.Runtime.InteropServices.ComTypes.IStream)result.ImageStream;
-            long totalBlocks = (long)result.TotalBlocks;
-            // The cast to long comes before the multiply, for example 2,500,000 blocks × 2048 =
-            // 5,120,000,000 bytes, which is past int range.
-            long bytes = totalBlocks * (long)result.BlockSize;
-
-            byte[] buf = new byte[1 << 20];
+            dynamic result = null;
+            System.Runtime.InteropServices.ComTypes.IStream stream = null;
             // Four bytes receive the ULONG byte count that IStream.Read writes for each chunk.
             IntPtr pcb = Marshal.AllocHGlobal(4);
+            // The try starts before the boot streams open, so a failure in any later step still releases them.
             try {
+                string bios = Path.Combine(mediaDir, @"boot\etfsboot.com");
+                string uefi = Path.Combine(mediaDir, @"efi\microsoft\boot\efisys.bin");
+                // BIOS is added before UEFI, so when both exist it is the first boot entry. Either one
+                // alone is accepted.
+                if (File.Exists(bios)) opts.Add(BootOpt(bios, 0, bootStreams));
+                if (File.Exists(uefi)) opts.Add(BootOpt(uefi, 0xef, bootStreams));
+                if (opts.Count == 0) throw new Exception("Thiếu file khởi động (etfsboot.com / efisys.bin) trong bộ cài.");
+                fsi.BootImageOptionsArray = opts.ToArray();
+
+                fsi.Root.AddTree(mediaDir, false);
+                result = fsi.CreateResultImage();
+                stream = (System.Runtime.InteropServices.ComTypes.IStream)result.ImageStream;
+                long totalBlocks = (long)result.TotalBlocks;
+                // The cast to long comes before the multiply, for example 2,500,000 blocks × 2048 =
+                // 5,120,000,000 bytes, which is past int range.
+                long bytes = totalBlocks * (long)result.BlockSize;
+
+                byte[] buf = new byte[1 << 20];
                 using (var outFs = new FileStream(iso + ".part", FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20)) {
                     long done = 0;
                     DateTime t = DateTime.MinValue;

@@ -38,14 +38,22 @@ namespace MiroRia.Tests
         }
 
         [Fact]
-        public void KeepsNewest500()
+        public void KeepsNewest500AndNeverOverwritesAnUnreadableFile()
         {
-            using (Tk.Keep(Path.Combine(AppConfig.DataDir, "history.json")))
+            string path = Path.Combine(AppConfig.DataDir, "history.json");
+            using (Tk.Keep(path))
             {
                 History.Save(Enumerable.Range(0, 500).Select(i => new ChangeRecord { id = "k" + i }).ToList());
                 History.Add(new ChangeRecord { id = "k500" });
                 List<ChangeRecord> l = History.Load();
                 Assert.Equal(new object[] { 500, "k1", "k500" }, new object[] { l.Count, l[0].id, l[499].id });
+
+                string cut = File.ReadAllText(path);
+                cut = cut.Substring(0, cut.Length - 2);
+                File.WriteAllText(path, cut);
+                Assert.ThrowsAny<Exception>(() => History.Add(new ChangeRecord { id = "k501" }));
+                Assert.ThrowsAny<Exception>(() => History.MarkUndone("k1"));
+                Assert.Equal(cut, File.ReadAllText(path));
             }
         }
     }
