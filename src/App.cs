@@ -14,7 +14,6 @@ using System.Windows.Forms;
 
 namespace MiroRia
 {
-    // ===== Fields & icons (search, navigation, progress, log) =====
     // O tim kiem.
     public class SearchBox : CardPanel
     {
@@ -211,7 +210,6 @@ namespace MiroRia
             }
         }
     }
-    // ----- Native helpers (cue banner) -----
     // Dat chu mo ta trong o nhap bang API Windows.
     static class NativeCue
     {

@@ -11,8 +11,6 @@ using System.Text.RegularExpressions;
 
 namespace MiroRia
 {
-    // ================= Widgets + shared pages =================
-
     /// <summary>
     /// Nền card bo góc: khác màu với nền trang -> mắt phân tách nội dung theo nhóm rõ ràng.
     /// </summary>
