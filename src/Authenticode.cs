@@ -78,10 +78,10 @@ namespace MiroRia
                         IntPtr prov = WTHelperProvDataFromStateData(wd.hWVTStateData);
                         if (prov != IntPtr.Zero)
                         {
-                            IntPtr signer_ = WTHelperGetProvSignerFromChain(prov, 0, false, 0);
-                            if (signer_ != IntPtr.Zero)
+                            IntPtr pSigner = WTHelperGetProvSignerFromChain(prov, 0, false, 0);
+                            if (pSigner != IntPtr.Zero)
                             {
-                                IntPtr cert = WTHelperGetProvCertFromChain(signer_, 0);
+                                IntPtr cert = WTHelperGetProvCertFromChain(pSigner, 0);
                                 if (cert != IntPtr.Zero)
                                 {
                                     IntPtr pCertContext = Marshal.ReadIntPtr(cert, IntPtr.Size);

@@ -66,7 +66,7 @@ namespace MiroRia
                 {
                     TextRenderer.DrawText(g, "Disk " + d.Number + "   •   " + d.Name + "   •   " + Fmt.Size(d.Size) + "   •   " + d.Style,
                         fSmall, new Rectangle(0, y, w, Theme.S(18)), Theme.Muted, TextFormatFlags.EndEllipsis);
-                    int bx = y + Theme.S(20);
+                    int by = y + Theme.S(20);
                     int bh = Theme.S(46);
                     int n = d.Segs.Count;
                     if (n > 0)
@@ -98,7 +98,7 @@ namespace MiroRia
                         for (int i = 0; i < n; i++)
                         {
                             DiskPage.Seg s = d.Segs[i];
-                            Rectangle r = new Rectangle(xx, bx, wpx[i], bh);
+                            Rectangle r = new Rectangle(xx, by, wpx[i], bh);
                             Color fill, fore;
                             // The order matters: free space first, then protected non-Windows
                             // partitions, then Windows, then everything else.

@@ -174,7 +174,7 @@ namespace MiroRia
         private void RunFile(string path, long bytes)
         {
             IntPtr buf = IntPtr.Zero;
-            long[] pat = new long[BLOCK / 8], use = new long[BLOCK / 8];
+            long[] pat = new long[BLOCK / 8], readBack = new long[BLOCK / 8];
             // Rounded down to whole blocks, so any remainder is never tested.
             long blocks = bytes / BLOCK;
             try
@@ -219,10 +219,10 @@ namespace MiroRia
                         else
                         {
                             AddLat(ms);
-                            Marshal.Copy(buf, use, 0, use.Length);
+                            Marshal.Copy(buf, readBack, 0, readBack.Length);
                             Fill(pat, i);
                             for (int j = 0; j < pat.Length; j++)
-                                if (pat[j] != use[j])
+                                if (pat[j] != readBack[j])
                                 {
                                     VerifyErrors++;
                                     // Each block counts at most once, at its first mismatch. The

@@ -148,7 +148,7 @@ public static class Net {
         }
     }
 
-    // progress(datadwnloaded, total), cancelled() -> yêu cầu dừng
+    // progress(received, total), cancelled() -> yêu cầu dừng
     public static string Download(string url, string path, Action<long,long> progress, Func<bool> cancelled) {
         string part = path + ".part";
         string serverName = null;
@@ -162,12 +162,12 @@ public static class Net {
             using (Stream st = resp.GetResponseStream())
             using (FileStream fs = File.Create(part)) {
                 byte[] buf = new byte[128 * 1024];
-                long total2 = 0;
+                long received = 0;
                 int n;
                 DateTime last = DateTime.MinValue;
                 while ((n = st.Read(buf, 0, buf.Length)) > 0) {
                     fs.Write(buf, 0, n);
-                    total2 += n;
+                    received += n;
                     // Cancel is checked after each chunk is written. Throwing here leaves the
                     // partial ".part" file in place.
                     if (cancelled != null && cancelled()) throw new OperationCanceledException("Đã dừng theo yêu cầu.");
@@ -175,15 +175,15 @@ public static class Net {
                     // MinValue, the first chunk is reported at once.
                     if ((DateTime.Now - last).TotalMilliseconds > 250) {
                         last = DateTime.Now;
-                        if (progress != null) progress(total2, total);
+                        if (progress != null) progress(received, total);
                     }
                 }
                 // This final report always fires, so the caller sees the last count even when the
                 // throttle skipped it.
-                if (progress != null) progress(total2, total);
+                if (progress != null) progress(received, total);
                 // ContentLength is -1 when the server sends no length, so a short transfer is
                 // detected only when a length was given.
-                if (total > 0 && total2 < total)
+                if (total > 0 && received < total)
                     throw new IOException("Tải thiếu dữ liệu, mạng bị ngắt giữa chừng.");
             }
         }

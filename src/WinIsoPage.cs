@@ -177,11 +177,11 @@ namespace MiroRia
             lInfo.Text = "";
             if (r == null) return;
             // A release without a cab only offers a link to its download page.
-            bool dead = string.IsNullOrEmpty(r.cab);
-            bPage.Visible = dead;
-            bBuild.Visible = !dead; bStop.Visible = !dead; bOpen.Visible = !dead;
-            cLang.Enabled = !dead; cKind.Enabled = !dead; cDelEsd.Enabled = !dead;
-            if (dead) { lInfo.Text = r.note ?? ""; return; }
+            bool pageOnly = string.IsNullOrEmpty(r.cab);
+            bPage.Visible = pageOnly;
+            bBuild.Visible = !pageOnly; bStop.Visible = !pageOnly; bOpen.Visible = !pageOnly;
+            cLang.Enabled = !pageOnly; cKind.Enabled = !pageOnly; cDelEsd.Enabled = !pageOnly;
+            if (pageOnly) { lInfo.Text = r.note ?? ""; return; }
             lInfo.Text = "Đang lấy danh sách từ Microsoft...";
             bBuild.Enabled = false;
             Task.Run(delegate
