@@ -113,7 +113,7 @@ namespace MiroRia
                 // lengths.
                 buf = VirtualAlloc(IntPtr.Zero, (UIntPtr)BLOCK, 0x3000, 0x04);
                 // Read-only, no buffering, so the reads reach the device instead of the cache.
-                using (var h = CreateFile(@"\\.\PhysicalDrive" + disk, unchecked((uint)0x80000000), 3, IntPtr.Zero, 3, 0x20000000, IntPtr.Zero))
+                using (var h = CreateFile(@"\\.\PhysicalDrive" + disk, 0x80000000, 3, IntPtr.Zero, 3, 0x20000000, IntPtr.Zero))
                 {
                     if (h.IsInvalid) throw new Exception("Không mở được ổ (cần quyền quản trị). Mã lỗi " + Marshal.GetLastWin32Error());
                     Phase = sample ? "read-sample" : "read-full";
@@ -206,7 +206,7 @@ namespace MiroRia
                 long written = Processed; Phase = "verify";
                 // Restarts the speed window so verify speeds aren't mixed with write speeds.
                 long tv = sw.ElapsedMilliseconds; lastT = tv; lastP = Processed;
-                using (var f = CreateFile(path, unchecked((uint)0x80000000), 1, IntPtr.Zero, 3, 0x20000000, IntPtr.Zero))
+                using (var f = CreateFile(path, 0x80000000, 1, IntPtr.Zero, 3, 0x20000000, IntPtr.Zero))
                 {
                     if (f.IsInvalid) throw new Exception("Không mở lại được file thử. Mã lỗi " + Marshal.GetLastWin32Error());
                     for (long i = 0; i < written / BLOCK && !Cancel; i++)

@@ -344,8 +344,7 @@ namespace MiroRia
             m.created = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             foreach (var e in done)
             {
-                var ee = e;
-                m.drivers.RemoveAll(delegate (DriverEntry x) { return string.Equals(x.Package, ee.Package, StringComparison.OrdinalIgnoreCase); });
+                m.drivers.RemoveAll(delegate (DriverEntry x) { return string.Equals(x.Package, e.Package, StringComparison.OrdinalIgnoreCase); });
                 m.drivers.Add(new DriverEntry { Package = e.Package, Devices = e.Devices, Provider = e.Provider,
                     Version = e.Version, Date = e.Date, Class = e.Class });
             }

@@ -479,10 +479,9 @@ namespace MiroRia
             {
                 ToolStripMenuItem mi = new ToolStripMenuItem(VerText(v) + (v.id == "fixed" && !string.IsNullOrEmpty(v.sha256) ? "  (\u0111\u00e3 ki\u1ec3m SHA-256)" : ""));
                 mi.Checked = v.id == cur;
-                SoftVersion vv = v;
                 // Only this cell is rewritten, avoiding a full BuildList.
                 ListViewItem row = hit.Item;   // khi doi ban chi viet dung o (tranh BuildList din den bong chop)
-                mi.Click += delegate { chosen[it.id] = vv.id; row.SubItems[ColVer].Text = VerCell(it); };
+                mi.Click += delegate { chosen[it.id] = v.id; row.SubItems[ColVer].Text = VerCell(it); };
                 verMenu.Items.Add(mi);
             }
             verMenu.Show(list, e.Location);
@@ -514,22 +513,21 @@ namespace MiroRia
                 // or bad.
                 if (installer.CancelRequested) { SetStatus(it, "\u0110\u00e3 b\u1ecf qua (d\u1eebng)"); continue; }
                 n++;
-                SoftItem cur = it;
                 // vid stays null if the item has no entry in chosen.
                 string vid; chosen.TryGetValue(it.id, out vid);
                 string prefix = "(" + n + "/" + picked.Count + ") " + it.name + ": ";
-                SetStatus(cur, "\u0110ang chu\u1ea9n b\u1ecb...");
+                SetStatus(it, "\u0110ang chu\u1ea9n b\u1ecb...");
                 logp.Now.Text = prefix + "\u0111ang chu\u1ea9n b\u1ecb...";
 
                 InstallResult res = await Task.Run(delegate
                 {
-                    return installer.Install(cur, vid, delegate(int pct, string text)
+                    return installer.Install(it, vid, delegate(int pct, string text)
                     {
                         // The progress callback runs on the worker thread. BeginInvoke moves it to
                         // the UI thread without blocking the installer.
                         BeginInvoke(new Action(delegate
                         {
-                            SetStatus(cur, text);
+                            SetStatus(it, text);
                             logp.Now.Text = prefix + text;
                             logp.SetProgress(pct);
                         }));

@@ -75,8 +75,7 @@ namespace MiroRia {
             status.Text="Đang đọc thông tin máy (vài giây)...";
             // Collection runs off the UI thread, and the code after await returns to the UI thread
             // to touch the ListView.
-            List<InfoRow> r=await System.Threading.Tasks.Task.Run(delegate{return SysInfo.Collect();});
-            rows=r;
+            rows=await System.Threading.Tasks.Task.Run(delegate{return SysInfo.Collect();});
             list.BeginUpdate(); list.Items.Clear(); list.Groups.Clear();
             Dictionary<string,ListViewGroup> groups=new Dictionary<string,ListViewGroup>();
             foreach(InfoRow ir in rows){

@@ -308,7 +308,6 @@ namespace MiroRia
                 foreach (TaskCard c in cards)
                     if (c.Task.Id == "set-ip")               // điền sẵn IP hiện tại, không đoán
                     {
-                        TaskCard card = c;
                         System.Threading.Tasks.Task.Run(delegate
                         {
                             // The script prints "IP|address|prefix|gateway" for the first adapter
@@ -320,7 +319,7 @@ namespace MiroRia
                             if (i < 0) return;
                             string[] f = o.Substring(i + 3).Trim().Split('|');
                             if (f.Length < 3) return;
-                            BeginInvoke((Action)delegate { card.SetInput("ip", f[0]); card.SetInput("gw", f[2]); });
+                            BeginInvoke((Action)delegate { c.SetInput("ip", f[0]); c.SetInput("gw", f[2]); });
                         });
                     }
             }
@@ -345,11 +344,10 @@ namespace MiroRia
                     // when any entry for its task is not undone.
                     for (int i = hist.Count - 1; i >= 0; i--)
                         if (hist[i].taskId == c.Task.Id && !hist[i].undone) { rec = true; break; }
-                    TaskCard card = c; bool a = app, r = rec;
                     if (IsDisposed) return;
                     // Each card's result is posted back to the UI thread, because SetState touches
                     // controls.
-                    BeginInvoke((Action)delegate { card.SetState(a, r); });
+                    BeginInvoke((Action)delegate { c.SetState(app, rec); });
                 }
             });
         }
@@ -392,10 +390,10 @@ namespace MiroRia
                     ChangeRecord rec = History.LastActive(t.Id);
                     // A missing active record counts as a failure. A reboot is asked for only when
                     // the undo succeeded and the task is marked Reboot.
-                    ok = rec != null && TaskEngine.UndoRecord(rec, new Action<string>(logp.Append));
+                    ok = rec != null && TaskEngine.UndoRecord(rec, logp.Append);
                     reboot = ok && t.Reboot;
                 }
-                else ok = TaskEngine.Apply(t, input, new Action<string>(logp.Append), out reboot);
+                else ok = TaskEngine.Apply(t, input, logp.Append, out reboot);
                 BeginInvoke((Action)delegate
                 {
                     SetBusy(false);
@@ -510,7 +508,7 @@ namespace MiroRia
             busy = true; bUndo.Enabled = false; logp.SetProgress(-1);
             Task.Run(delegate
             {
-                bool ok = TaskEngine.UndoRecord(r, new Action<string>(logp.Append));
+                bool ok = TaskEngine.UndoRecord(r, logp.Append);
                 // Looked up only for the reboot prompt. A task id no longer in the catalog gives
                 // null, and then there is no prompt.
                 SysTask t = TaskCatalog.Find(r.taskId);

@@ -193,7 +193,7 @@ namespace MiroRia
                 {
                     // The user may have picked another release while the list loaded; drop the
                     // stale result.
-                    if (cRel.SelectedItem != (object)r) return;
+                    if (cRel.SelectedItem != r) return;
                     if (err != null) { lInfo.Text = "Không lấy được danh sách: " + err; return; }
                     files = fs;
                     // tom ngon ngu (unique)
