@@ -30,7 +30,7 @@ namespace MiroRia {
             // the text above.
             promo.LinkArea=new LinkArea(promo.Text.IndexOf("obrelia.example"),"obrelia.example".Length);
             promo.LinkColor=Theme.Primary;
-            promo.LinkClicked+=delegate{ MainForm.OpenUrl("https://obrelia.example"); };
+            promo.LinkClicked+=delegate{ MainForm.OpenUrl(AppInfo.Website); };
             Label pad=new Label(); pad.Dock=DockStyle.Top; pad.Height=Theme.S(16); pad.BackColor=Theme.Card;
             // All four controls are docked to the top, and the last one added appears highest:
             // logo, gap, description, then link.

@@ -337,7 +337,7 @@ namespace MiroRia
                 m = new DriverManifest();
                 m.drivers = new List<DriverEntry>();
             }
-            m.tool = "ObreLia Toolkit 1.1.3";
+            m.tool = AppInfo.Name + " " + AppInfo.Version;
             m.computer = Environment.MachineName;
             m.model = model;
             m.windows = windows;

@@ -27,7 +27,7 @@ namespace MiroRia
             {
                 Logger.Write("LỖI NẶNG: " + e.ExceptionObject);
             };
-            Logger.Write("Khởi động ObreLia Toolkit 1.1.3");
+            Logger.Write("Khởi động " + AppInfo.Name + " " + AppInfo.Version);
             Updater.Cleanup();
             MainForm.JustUpdated = Updater.JustUpdated(args);
             if (!MainForm.JustUpdated && !Gate.Remembered())

@@ -115,7 +115,7 @@ namespace MiroRia
             string msg = "Chào Huỳnh Khang, em cần tư vấn " + (string.IsNullOrEmpty(ask) ? "phần mềm bản quyền" : ask) + " cho khách.";
             if (cfg != null && !string.IsNullOrWhiteSpace(cfg.TechName))
                 msg += "\r\nKỹ thuật giới thiệu: " + cfg.TechName.Trim() + (string.IsNullOrWhiteSpace(cfg.TechPhone) ? "" : " - " + cfg.TechPhone.Trim());
-            msg += "\r\n(gửi từ ObreLia Toolkit 1.1.3)";
+            msg += "\r\n(gửi từ " + AppInfo.Name + " " + AppInfo.Version + ")";
 
             bool copied = false;
             try { Clipboard.SetText(msg); copied = true; } catch { }
